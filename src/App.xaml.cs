@@ -115,8 +115,8 @@ namespace JalreBex
                     int bufferSize = 1024;
                     int byteCount;
                     byte[] buffer = new byte[bufferSize];
-                    _DocumentStreamForPreview.Seek(0, SeekOrigin.Begin);
-                    while ((byteCount = _DocumentStreamForPreview.Read(buffer, 0, bufferSize)) > 0)
+                    _DocumentStreamForPrint.Seek(0, SeekOrigin.Begin);
+                    while ((byteCount = _DocumentStreamForPrint.Read(buffer, 0, bufferSize)) > 0)
                     {
                         fs.Write(buffer, 0, byteCount);
                     }
