@@ -297,10 +297,15 @@ namespace JalreBex
                                     //DocumentForPrint
                                     byteCount = pipe.Read(buffer, 0, 4);
                                     int fileNameLength = (int)BitConverter.ToInt32(buffer, 0);
-                                    byteCount = pipe.Read(buffer, 0, fileNameLength);
+                                    byte[] fileNameBuffer = new byte[fileNameLength];
+                                    int fileNameByteCount = 0;
+                                    while (fileNameByteCount < fileNameLength && (byteCount = pipe.Read(fileNameBuffer, fileNameByteCount, fileNameLength - fileNameByteCount)) > 0)
+                                    {
+                                        fileNameByteCount += byteCount;
+                                    }
                                     if (namedPipeData != null)
                                     {
-                                        namedPipeData.OutputFile = System.Text.Encoding.Unicode.GetString(buffer, 0, fileNameLength);
+                                        namedPipeData.OutputFile = System.Text.Encoding.Unicode.GetString(fileNameBuffer, 0, fileNameByteCount);
                                     }
                                     while ((byteCount = pipe.Read(buffer, 0, bufferSize)) > 0)
                                     {
