@@ -280,7 +280,7 @@ namespace JalreBex
 
                             int jobType = 0;
                             byteCount = pipe.Read(buffer, 0, 4);
-                            jobType = (int)BitConverter.ToInt32(buffer, 0);
+                            jobType = BitConverter.ToInt32(buffer, 0);
 
                             switch (jobType)
                             {
@@ -296,7 +296,7 @@ namespace JalreBex
                                 case 2:
                                     //DocumentForPrint
                                     byteCount = pipe.Read(buffer, 0, 4);
-                                    int fileNameLength = (int)BitConverter.ToInt32(buffer, 0);
+                                    int fileNameLength = BitConverter.ToInt32(buffer, 0);
                                     byte[] fileNameBuffer = new byte[fileNameLength];
                                     int fileNameByteCount = 0;
                                     while (fileNameByteCount < fileNameLength && (byteCount = pipe.Read(fileNameBuffer, fileNameByteCount, fileNameLength - fileNameByteCount)) > 0)
