@@ -72,10 +72,10 @@ namespace JalreBex
                 DocumentForPrintWorker.DoWork += new DoWorkEventHandler(DocumentForPrintWorker_DoWork);
                 DocumentForPrintWorker.RunWorkerAsync();
 
-                BackgroundWorker DocumentForPreviweWorker = new BackgroundWorker();
+                BackgroundWorker DocumentForPreviewWorker = new BackgroundWorker();
 
-                DocumentForPreviweWorker.DoWork += new DoWorkEventHandler(DocumentForPreviweWorker_DoWork);
-                DocumentForPreviweWorker.RunWorkerAsync();
+                DocumentForPreviewWorker.DoWork += new DoWorkEventHandler(DocumentForPreviewWorker_DoWork);
+                DocumentForPreviewWorker.RunWorkerAsync();
 
                 _WaitHandles[0].WaitOne();
                 _WaitHandles[1].WaitOne();
@@ -216,7 +216,7 @@ namespace JalreBex
             base.OnExit(e);
         }
 
-        private void DocumentForPreviweWorker_DoWork(object sender, DoWorkEventArgs e)
+        private void DocumentForPreviewWorker_DoWork(object sender, DoWorkEventArgs e)
         {
 
             if (GetStreamFromNamedPipe(_DocumentStreamForPreview, _PrintServer, _PipeNameForPreview, null))
